@@ -716,7 +716,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 						do
 						{
 							yield return new WaitForEndOfFrame();
-							yield return _DownLoad(fileUrl, localfile);
+							yield return _DownLoad(fileUrl, localfile, null, null, null, false, true);
 						}
 						while (_isError);
 					}
@@ -842,7 +842,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			{
 				if (_totalSize > _fs.Length)
 				{
-					_request.SetRequestHeader("Range", "bytes = " + _fs.Length + "-");
+					_request.SetRequestHeader("Range", "bytes=" + _fs.Length + "-");
 				}
 				else if (_totalSize < _fs.Length && File.Exists(localUrl))
 				{
@@ -872,7 +872,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 		_fs = null;
 		try
 		{
-			if (!_request.isDone || _request.responseCode != 200)
+			if (!_request.isDone || (_request.responseCode != 200 && _request.responseCode != 206))
 			{
 				_request.Dispose();
 				_isDownloading = false;

@@ -1,6 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -12,11 +16,24 @@ public class AppUpdateAndDownloaderTests
 {
 	private static readonly string Sample = Path.GetFullPath(AppContext.BaseDirectory + "../../../../example/StreamingAssets");
 
+	private static readonly string Bucket = Directory.CreateTempSubdirectory().FullName + "/android/production/1/";
+
 	private readonly string _persistent = Directory.CreateTempSubdirectory().FullName;
 
 	private readonly AppUpdateAndDownloader _app = AppUpdateAndDownloader.Instance;
 
 	private readonly List<string> _events = new List<string>();
+
+	// The storage replacement serves Bucket, and the engine stand-in sends every request to it.
+	static AppUpdateAndDownloaderTests()
+	{
+		TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+		probe.Start();
+		int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+		probe.Stop();
+		new StorageServer(Bucket + "../../..", port);
+		Environment.SetEnvironmentVariable("UNITY_WEB_HOST", "http://127.0.0.1:" + port);
+	}
 
 	public AppUpdateAndDownloaderTests()
 	{
@@ -39,34 +56,48 @@ public class AppUpdateAndDownloaderTests
 		}
 	}
 
-	private void InitGame(string expected)
+	private void Run(Action job, string expected)
 	{
 		_events.Clear();
-		_app.InitGame();
+		job();
 		RunFrames(() => _events.Contains(expected));
 		Assert.Contains(expected, _events);
+	}
+
+	// Puts app/data/<i>.txt with contents[i] in the bucket, and its list with an entry outside the data folder.
+	private void Publish(string app, params string[] contents)
+	{
+		Directory.CreateDirectory(Bucket + app + "/data");
+		List<string> list = new List<string>();
+		for (int i = 0; i < contents.Length; i++)
+		{
+			File.WriteAllText(Bucket + app + "/data/" + i + ".txt", contents[i]);
+			list.Add(app + "/data/" + i + ".txt|" + Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(Bucket + app + "/data/" + i + ".txt"))));
+		}
+		list.Add("../" + Path.GetFileName(_persistent) + ".txt|0");
+		File.WriteAllLines(Bucket + app + ".txt", list);
 	}
 
 	[Fact]
 	public void InitGameCopiesTheBundledFilesOnFirstStartAndNothingLater()
 	{
-		InitGame("complete mainapp");
+		Run(_app.InitGame, "complete mainapp");
 		Assert.Equal(12, Directory.GetFiles(_persistent + "/lua").Length);
 		Assert.Equal(File.ReadAllText(Sample + "/config/settings.json"), File.ReadAllText(_persistent + "/config/settings.json"));
 		Assert.Equal(File.ReadAllText(Sample + "/mainapp.txt"), File.ReadAllText(_persistent + "/mainapp.txt"));
 
 		File.Delete(_persistent + "/lua/lua.unity3d");
-		InitGame("complete luaframework");
+		Run(_app.InitGame, "complete luaframework");
 		Assert.False(File.Exists(_persistent + "/lua/lua.unity3d"));
 	}
 
 	[Fact]
 	public void InitGameCopiesAgainWhatDiffersFromTheListAndNothingWithoutAList()
 	{
-		InitGame("complete mainapp");
+		Run(_app.InitGame, "complete mainapp");
 		File.Delete(_persistent + "/mainapp.txt");
 		File.WriteAllText(_persistent + "/version.txt", "changed");
-		InitGame("complete mainapp");
+		Run(_app.InitGame, "complete mainapp");
 		Assert.Equal(File.ReadAllText(Sample + "/version.txt"), File.ReadAllText(_persistent + "/version.txt"));
 
 		Application.streamingAssetsPath = Directory.CreateTempSubdirectory().FullName;
@@ -99,5 +130,79 @@ public class AppUpdateAndDownloaderTests
 		}
 		_app.DeleteApp("Game1");
 		Assert.Equal(new[] { _persistent + "/game2.txt" }, Directory.GetFileSystemEntries(_persistent));
+	}
+
+	[Fact]
+	public void UpdateGameFetchesWhatChangedAndNothingOutsideTheDataFolder()
+	{
+		Publish("upd", "a", "b", "c");
+		Run(() => _app.UpdateGame("upd", 1), "complete upd");
+		Assert.Equal(3, _events.Count(e => e == "progress"));
+		Assert.Equal("b", File.ReadAllText(_persistent + "/upd/data/1.txt"));
+		Assert.False(File.Exists(_persistent + ".txt"));
+
+		Run(() => _app.UpdateGame("upd", 1), "complete upd");
+		Assert.Equal(new[] { "noupdate", "complete upd" }, _events);
+
+		Publish("upd", "a", "B", "c");
+		Run(() => _app.UpdateGame("upd", 1), "complete upd");
+		Assert.Equal(new[] { "progress", "complete upd" }, _events);
+		Assert.Equal("B", File.ReadAllText(_persistent + "/upd/data/1.txt"));
+	}
+
+	[Fact]
+	public void UpdateGameOfAVersionMissingFromTheBucketFailsThenCompletes()
+	{
+		Run(() => _app.UpdateGame("upd", 9), "complete upd");
+		Assert.Equal(new[] { "fail upd", "complete upd" }, _events);
+	}
+
+	[Fact]
+	public void UpdateGameHandsMoreThanTwelveFilesToDownloadSonApp()
+	{
+		Publish("many", Enumerable.Range(0, 13).Select(i => "x" + i).ToArray());
+		Run(() => _app.UpdateGame("many", 1), "complete many");
+		Assert.Equal("x12", File.ReadAllText(_persistent + "/many/data/12.txt"));
+	}
+
+	[Fact]
+	public void DownloadSonAppFetchesTheWholeAppUnderTheFilesOwnNames()
+	{
+		Publish("dl", "a", "b");
+		Run(() => _app.DownloadSonApp("dl", 1), "complete dl");
+		Assert.Equal("b", File.ReadAllText(_persistent + "/dl/data/1.txt"));
+		Assert.True(_app.IsAppIsInstalled("dl"));
+	}
+
+	[Fact]
+	public void DownloadAFileCompletesACutCopyAndFailsOnAMissingFile()
+	{
+		byte[] bytes = RandomNumberGenerator.GetBytes(100000);
+		File.WriteAllBytes(Bucket + "blob.bin", bytes);
+		for (int run = 0; run < 2; run++)
+		{
+			// The first run finds an empty file, fetches it anew and records its md5; the second resumes from the cut.
+			using (FileStream cut = File.OpenWrite(_persistent + "/blob.bin"))
+			{
+				cut.SetLength(30000 * run);
+			}
+			Run(() => _app.DownloadAFile("1/blob.bin", "blob.bin", null, () => _events.Add("done"), null, true), "done");
+			Assert.Equal(bytes, File.ReadAllBytes(_persistent + "/blob.bin"));
+		}
+		Run(() => _app.DownloadAFile("1/none.bin", "none.bin", null, null, () => _events.Add("failed")), "failed");
+		Assert.False(File.Exists(_persistent + "/none.bin"));
+	}
+
+	[Fact]
+	public void CancelDownloadStopsADownload()
+	{
+		Publish("cut", "a", "b", "c", "d", "e");
+		_events.Clear();
+		_app.DownloadSonApp("cut", 1);
+		RunFrames(() => _events.Contains("progress"));
+		_app.CancelDownload();
+		RunFrames(() => false);
+		Assert.DoesNotContain("complete cut", _events);
+		Assert.False(File.Exists(_persistent + "/cut/data/4.txt"));
 	}
 }
