@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using UnityEngine;
 using Xunit;
@@ -71,8 +72,10 @@ public class AppUpdateAndDownloaderTests
 		List<string> list = new List<string>();
 		for (int i = 0; i < contents.Length; i++)
 		{
-			File.WriteAllText(Bucket + app + "/data/" + i + ".txt", contents[i]);
-			list.Add(app + "/data/" + i + ".txt|" + Convert.ToHexStringLower(MD5.HashData(File.ReadAllBytes(Bucket + app + "/data/" + i + ".txt"))));
+			string name = app + "/data/" + i + ".txt";
+			byte[] bytes = Encoding.UTF8.GetBytes(contents[i]);
+			File.WriteAllBytes(Bucket + name, bytes);
+			list.Add(name + "|" + Convert.ToHexStringLower(MD5.HashData(bytes)));
 		}
 		list.Add("../" + Path.GetFileName(_persistent) + ".txt|0");
 		File.WriteAllLines(Bucket + app + ".txt", list);

@@ -72,8 +72,9 @@ namespace UnityEngine
 
 		public static void Save()
 		{
+			Dictionary<string, string> prefs = Prefs;
 			Directory.CreateDirectory(Application.persistentDataPath);
-			File.WriteAllText(Path.Combine(Application.persistentDataPath, "PlayerPrefs.json"), JsonSerializer.Serialize(Prefs));
+			File.WriteAllText(_file, JsonSerializer.Serialize(prefs));
 		}
 	}
 
