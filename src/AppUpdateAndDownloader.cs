@@ -294,7 +294,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			}
 			if (OnProgress != null)
 			{
-				OnProgress((float)(1.0 / (float)file.Length));
+				OnProgress((float)j / (float)array.Length);
 			}
 		}
 		files = new string[12]
@@ -351,10 +351,11 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 		{
 			WWW www = new WWW(srcFile);
 			yield return www;
-			if (www.isDone)
+			if (www.isDone && www.error == null)
 			{
 				File.WriteAllBytes(desFile, www.bytes);
 			}
+			www.Dispose();
 			yield return 0;
 		}
 		else
@@ -668,6 +669,12 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			{
 				Debug.LogError("AppUpdateAndDownload>> 下载失败:" + listUrl);
 				isFail = true;
+				www.Dispose();
+				if (OnFail != null)
+				{
+					OnFail(_currentSonApp);
+				}
+				yield break;
 			}
 			www.Dispose();
 			yield return new WaitForEndOfFrame();
@@ -846,7 +853,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 				}
 				else if (_totalSize < _fs.Length && File.Exists(localUrl))
 				{
-					File.Delete(localUrl);
+					_fs.SetLength(0);
 				}
 			}
 			handler = new CustomDownLoadHandler(_fs, new byte[1024])
@@ -874,10 +881,10 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 		{
 			if (!_request.isDone || (_request.responseCode != 200 && _request.responseCode != 206))
 			{
-				_request.Dispose();
 				_isDownloading = false;
 				_isError = true;
 				Debug.Log("Download Fail..." + _request.responseCode + "   " + fileUrl + "   " + localUrl);
+				_request.Dispose();
 				if (File.Exists(tempLocalUrl))
 				{
 					File.Delete(tempLocalUrl);
@@ -951,11 +958,12 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 						else if (File.Exists(localUrl))
 						{
 							FileStream fs = new FileStream(localUrl, FileMode.Open);
-							if ((long)meta.size < fs.Length)
+							long length = fs.Length;
+							fs.Close();
+							if ((long)meta.size < length)
 							{
 								File.Delete(localUrl);
 							}
-							fs.Close();
 						}
 					}
 				}
@@ -964,9 +972,13 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 					Debug.LogError(ex.ToString());
 				}
 			}
-			else if (File.Exists(localUrl))
+			else
 			{
-				File.Delete(localUrl);
+				isFail = false;
+				if (File.Exists(localUrl))
+				{
+					File.Delete(localUrl);
+				}
 			}
 			request.Dispose();
 			yield return new WaitForEndOfFrame();

@@ -175,6 +175,8 @@ public class AppUpdateAndDownloaderTests
 		Run(() => _app.DownloadSonApp("dl", 1), "complete dl");
 		Assert.Equal("b", File.ReadAllText(_persistent + "/dl/data/1.txt"));
 		Assert.True(_app.IsAppIsInstalled("dl"));
+
+		Run(() => _app.DownloadSonApp("dl", 9), "fail dl");
 	}
 
 	[Fact]
@@ -194,6 +196,8 @@ public class AppUpdateAndDownloaderTests
 		}
 		Run(() => _app.DownloadAFile("1/none.bin", "none.bin", null, null, () => _events.Add("failed")), "failed");
 		Assert.False(File.Exists(_persistent + "/none.bin"));
+		File.WriteAllText(_persistent + "/none.bin", "cut");
+		Run(() => _app.DownloadAFile("1/none.bin", "none.bin", null, null, () => _events.Add("failed"), true), "failed");
 	}
 
 	[Fact]

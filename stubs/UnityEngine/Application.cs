@@ -104,7 +104,7 @@ namespace UnityEngine
 	// Reads a file:// URL or a plain path, all at once.
 	public class WWW : IDisposable
 	{
-		public readonly byte[] bytes;
+		public readonly byte[] bytes = new byte[0];
 
 		public readonly string error;
 
@@ -122,7 +122,7 @@ namespace UnityEngine
 
 		public bool isDone => true;
 
-		public string text => bytes == null ? "" : Encoding.UTF8.GetString(bytes);
+		public string text => Encoding.UTF8.GetString(bytes);
 
 		public void Dispose()
 		{

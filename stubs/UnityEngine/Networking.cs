@@ -23,8 +23,12 @@ namespace UnityEngine.Networking
 
 		public bool isDone;
 
-		// 0 while nothing has answered.
-		public long responseCode;
+		private long _responseCode;
+
+		private bool _disposed;
+
+		// 0 while nothing has answered. Like Unity's, a disposed request throws when it is read.
+		public long responseCode => _disposed ? throw new ObjectDisposedException(url) : _responseCode;
 
 		public static UnityWebRequest Get(string url)
 		{
@@ -49,7 +53,7 @@ namespace UnityEngine.Networking
 				using (HttpResponseMessage response = Client.Send(message, HttpCompletionOption.ResponseHeadersRead))
 				using (Stream body = response.Content.ReadAsStream())
 				{
-					responseCode = (long)response.StatusCode;
+					_responseCode = (long)response.StatusCode;
 					if (response.Content.Headers.ContentLength.HasValue)
 					{
 						downloadHandler.ContentLength((int)response.Content.Headers.ContentLength.Value);
@@ -74,9 +78,9 @@ namespace UnityEngine.Networking
 		{
 		}
 
-		// Nothing is held after Send(); the fields stay readable.
 		public void Dispose()
 		{
+			_disposed = true;
 		}
 	}
 
