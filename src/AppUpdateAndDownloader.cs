@@ -83,7 +83,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			{
 				return 0f;
 			}
-			return (float)_length / (float)_total;
+			return (float)_length / _total;
 		}
 
 		protected override bool ReceiveData(byte[] bytes, int dataLength)
@@ -148,8 +148,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 		{
 			if (m_instance == null)
 			{
-				GameObject gameObject = new GameObject();
-				m_instance = gameObject.AddComponent<AppUpdateAndDownloader>();
+				m_instance = new GameObject().AddComponent<AppUpdateAndDownloader>();
 			}
 			return m_instance;
 		}
@@ -164,13 +163,13 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 	{
 		if (m_instance != null)
 		{
-			UnityEngine.Object.Destroy(base.gameObject);
+			Destroy(gameObject);
 		}
 		else
 		{
 			m_instance = this;
-			base.name = "[AppUpdateAndDownloader]";
-			UnityEngine.Object.DontDestroyOnLoad(base.gameObject);
+			name = "[AppUpdateAndDownloader]";
+			DontDestroyOnLoad(gameObject);
 			if (Application.isMobilePlatform)
 			{
 				if (PluginManager.Instance.internalSDk.isTestMode())
@@ -257,10 +256,9 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			yield break;
 		}
 		string[] files = www.text.Split('\n');
-		string[] array = files;
-		for (int j = 0; j < array.Length; j++)
+		for (int j = 0; j < files.Length; j++)
 		{
-			string file = array[j];
+			string file = files[j];
 			if (file.Length < 2)
 			{
 				continue;
@@ -294,10 +292,10 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			}
 			if (OnProgress != null)
 			{
-				OnProgress((float)j / (float)array.Length);
+				OnProgress((float)j / files.Length);
 			}
 		}
-		files = new string[12]
+		files = new string[]
 		{
 			"lua/lua.unity3d",
 			"lua/lua_cjson.unity3d",
@@ -421,9 +419,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 				if (array[i].Length >= 3)
 				{
 					string[] kv = array[i].Split('|');
-					string key = kv[0];
-					string value = kv[1];
-					oldFileKV[key] = value;
+					oldFileKV[kv[0]] = kv[1];
 				}
 			}
 		}
@@ -471,13 +467,11 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 							{
 								if (File.Exists(localfile + "_"))
 								{
-									string vmd52 = Util.md5file(localfile + "_");
-									canUpdate = !md5.Equals(vmd52);
+									canUpdate = !md5.Equals(Util.md5file(localfile + "_"));
 								}
 								else
 								{
-									string value3 = oldFileKV[key2];
-									canUpdate = !md5.Equals(value3);
+									canUpdate = !md5.Equals(oldFileKV[key2]);
 								}
 							}
 							else
@@ -517,7 +511,6 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 					}
 					string[] keyValue = files[e].Split('|');
 					string f = keyValue[0];
-					string fileUrl = "";
 					string localfile2 = (dataPath + f).Trim();
 					if (!IsInsideFolder(dataPath, localfile2))
 					{
@@ -529,7 +522,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 					{
 						Directory.CreateDirectory(path);
 					}
-					fileUrl = _DownloadUrl + f;
+					string fileUrl = _DownloadUrl + f;
 					bool canUpdate2 = !File.Exists(localfile2);
 					if (!canUpdate2)
 					{
@@ -538,13 +531,11 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 						{
 							if (File.Exists(localfile2 + "_"))
 							{
-								string vmd5 = Util.md5file(localfile2 + "_");
-								canUpdate2 = !md52.Equals(vmd5);
+								canUpdate2 = !md52.Equals(Util.md5file(localfile2 + "_"));
 							}
 							else
 							{
-								string value2 = Util.md5file(localfile2);
-								canUpdate2 = !md52.Equals(value2);
+								canUpdate2 = !md52.Equals(Util.md5file(localfile2));
 							}
 						}
 						else
@@ -562,7 +553,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 						while (_isError);
 						if (OnProgress != null)
 						{
-							OnProgress((float)e / (float)len);
+							OnProgress((float)e / len);
 						}
 					}
 				}
@@ -686,8 +677,6 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			{
 				int len = files.Length;
 				string dataPath = Application.persistentDataPath + "/";
-				string fileUrl = string.Empty;
-				string localfile = string.Empty;
 				for (int i = 0; i < len; i++)
 				{
 					if (files[i].Length < 3)
@@ -696,7 +685,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 					}
 					string[] keyValue = files[i].Split('|');
 					string f = keyValue[0];
-					localfile = (dataPath + f).Trim();
+					string localfile = (dataPath + f).Trim();
 					if (!IsInsideFolder(dataPath, localfile))
 					{
 						continue;
@@ -706,7 +695,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 					{
 						Directory.CreateDirectory(path);
 					}
-					fileUrl = _DownloadUrl + f;
+					string fileUrl = _DownloadUrl + f;
 					bool canUpdate = !File.Exists(localfile);
 					if (!canUpdate)
 					{
@@ -729,7 +718,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 					}
 					if (OnProgress != null)
 					{
-						OnProgress((float)i / (float)len);
+						OnProgress((float)i / len);
 					}
 				}
 				File.WriteAllLines(Application.persistentDataPath + "/" + _currentSonApp + ".txt", files);
@@ -844,7 +833,6 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			string url = GetRealWebURL() + fileUrl + "?alt=media";
 			_request = UnityWebRequest.Get(url);
 			_request.disposeDownloadHandlerOnDispose = true;
-			CustomDownLoadHandler handler = null;
 			if (continueDownload)
 			{
 				if (_totalSize > _fs.Length)
@@ -856,7 +844,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 					_fs.SetLength(0);
 				}
 			}
-			handler = new CustomDownLoadHandler(_fs, new byte[1024])
+			CustomDownLoadHandler handler = new CustomDownLoadHandler(_fs, new byte[1024])
 			{
 				onProgressAction = loadProgress
 			};
@@ -960,7 +948,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 							FileStream fs = new FileStream(localUrl, FileMode.Open);
 							long length = fs.Length;
 							fs.Close();
-							if ((long)meta.size < length)
+							if (meta.size < length)
 							{
 								File.Delete(localUrl);
 							}
