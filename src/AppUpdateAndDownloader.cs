@@ -263,31 +263,31 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			{
 				continue;
 			}
-			string[] fs = file.Split('|');
+			string[] keyValue = file.Split('|');
 			bool canCopy = true;
-			string u = Application.persistentDataPath + "/" + fs[0];
-			if (File.Exists(u))
+			string localfile = Application.persistentDataPath + "/" + keyValue[0];
+			if (File.Exists(localfile))
 			{
-				string localMd5 = Util.md5file(u);
-				if (fs[1].Equals(localMd5))
+				string localMd5 = Util.md5file(localfile);
+				if (keyValue[1].Equals(localMd5))
 				{
 					canCopy = false;
 					yield return new WaitForEndOfFrame();
 				}
 				else
 				{
-					File.Delete(u);
+					File.Delete(localfile);
 				}
 			}
 			if (canCopy)
 			{
 				if (Application.platform == RuntimePlatform.Android)
 				{
-					yield return StartCoroutine(CopyFile(ResManager.streamingAssetPath + fs[0], Application.persistentDataPath + "/" + fs[0]));
+					yield return StartCoroutine(CopyFile(ResManager.streamingAssetPath + keyValue[0], Application.persistentDataPath + "/" + keyValue[0]));
 				}
 				else
 				{
-					yield return StartCoroutine(CopyFile(Application.streamingAssetsPath + "/" + fs[0], Application.persistentDataPath + "/" + fs[0]));
+					yield return StartCoroutine(CopyFile(Application.streamingAssetsPath + "/" + keyValue[0], Application.persistentDataPath + "/" + keyValue[0]));
 				}
 			}
 			if (OnProgress != null)
@@ -413,12 +413,12 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 		string localConfig = Application.persistentDataPath + "/" + app + ".txt";
 		if (File.Exists(localConfig))
 		{
-			string[] array = File.ReadAllLines(localConfig);
-			for (int i = 0; i < array.Length; i++)
+			string[] lines = File.ReadAllLines(localConfig);
+			for (int i = 0; i < lines.Length; i++)
 			{
-				if (array[i].Length >= 3)
+				if (lines[i].Length >= 3)
 				{
-					string[] kv = array[i].Split('|');
+					string[] kv = lines[i].Split('|');
 					oldFileKV[kv[0]] = kv[1];
 				}
 			}
@@ -452,9 +452,9 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 				{
 					if (files[j].Length >= 3)
 					{
-						string[] kv2 = files[j].Split('|');
-						string key2 = kv2[0];
-						string localfile = (dataPath + key2).Trim();
+						string[] kv = files[j].Split('|');
+						string key = kv[0];
+						string localfile = (dataPath + key).Trim();
 						if (!IsInsideFolder(dataPath, localfile))
 						{
 							continue;
@@ -462,8 +462,8 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 						bool canUpdate = !File.Exists(localfile);
 						if (!canUpdate)
 						{
-							string md5 = kv2[1].Trim();
-							if (oldFileKV.ContainsKey(key2))
+							string md5 = kv[1].Trim();
+							if (oldFileKV.ContainsKey(key))
 							{
 								if (File.Exists(localfile + "_"))
 								{
@@ -471,7 +471,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 								}
 								else
 								{
-									canUpdate = !md5.Equals(oldFileKV[key2]);
+									canUpdate = !md5.Equals(oldFileKV[key]);
 								}
 							}
 							else
@@ -492,7 +492,7 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 				}
 			}
 			Array.Reverse(files);
-			List<string> _updateFiles = new List<string>();
+			List<string> updateFiles = new List<string>();
 			bool haveUpdate = false;
 			if (files != null && files.Length > 0)
 			{
@@ -503,65 +503,65 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 					PluginManager.Instance.analyticsPlugin.SendEvent("update_start", fields);
 				}
 				int len = files.Length;
-				for (int e = 0; e < len; e++)
+				for (int i = 0; i < len; i++)
 				{
-					if (files[e].Length < 3)
+					if (files[i].Length < 3)
 					{
 						continue;
 					}
-					string[] keyValue = files[e].Split('|');
+					string[] keyValue = files[i].Split('|');
 					string f = keyValue[0];
-					string localfile2 = (dataPath + f).Trim();
-					if (!IsInsideFolder(dataPath, localfile2))
+					string localfile = (dataPath + f).Trim();
+					if (!IsInsideFolder(dataPath, localfile))
 					{
 						continue;
 					}
-					_updateFiles.Add(localfile2);
-					string path = Path.GetDirectoryName(localfile2);
+					updateFiles.Add(localfile);
+					string path = Path.GetDirectoryName(localfile);
 					if (!Directory.Exists(path))
 					{
 						Directory.CreateDirectory(path);
 					}
 					string fileUrl = _DownloadUrl + f;
-					bool canUpdate2 = !File.Exists(localfile2);
-					if (!canUpdate2)
+					bool canUpdate = !File.Exists(localfile);
+					if (!canUpdate)
 					{
-						string md52 = keyValue[1].Trim();
+						string md5 = keyValue[1].Trim();
 						if (oldFileKV.ContainsKey(f))
 						{
-							if (File.Exists(localfile2 + "_"))
+							if (File.Exists(localfile + "_"))
 							{
-								canUpdate2 = !md52.Equals(Util.md5file(localfile2 + "_"));
+								canUpdate = !md5.Equals(Util.md5file(localfile + "_"));
 							}
 							else
 							{
-								canUpdate2 = !md52.Equals(Util.md5file(localfile2));
+								canUpdate = !md5.Equals(Util.md5file(localfile));
 							}
 						}
 						else
 						{
-							canUpdate2 = true;
+							canUpdate = true;
 						}
 					}
-					if (canUpdate2)
+					if (canUpdate)
 					{
 						haveUpdate = true;
 						do
 						{
-							yield return _DownLoad(fileUrl, localfile2);
+							yield return _DownLoad(fileUrl, localfile);
 						}
 						while (_isError);
 						if (OnProgress != null)
 						{
-							OnProgress((float)e / len);
+							OnProgress((float)i / len);
 						}
 					}
 				}
 			}
 			yield return new WaitForEndOfFrame();
-			for (int i2 = 0; i2 < _updateFiles.Count; i2++)
+			for (int i = 0; i < updateFiles.Count; i++)
 			{
-				string file = _updateFiles[i2];
+				string file = updateFiles[i];
 				if (File.Exists(file + "_"))
 				{
 					if (File.Exists(file))
@@ -572,17 +572,17 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 				}
 			}
 			yield return new WaitForEndOfFrame();
-			_updateFiles.Clear();
-			_updateFiles = null;
+			updateFiles.Clear();
+			updateFiles = null;
 			yield return new WaitForEndOfFrame();
 			File.WriteAllLines(localConfig, files);
 			oldFileKV.Clear();
 			oldFileKV = null;
 			if (updateCount > 0)
 			{
-				Dictionary<string, string> fields2 = new Dictionary<string, string>();
-				fields2["food_id"] = app;
-				PluginManager.Instance.analyticsPlugin.SendEvent("update_completed", fields2);
+				Dictionary<string, string> fields = new Dictionary<string, string>();
+				fields["food_id"] = app;
+				PluginManager.Instance.analyticsPlugin.SendEvent("update_completed", fields);
 			}
 			if (!haveUpdate && OnNoUpdate != null)
 			{
@@ -646,11 +646,11 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 		bool isFail = false;
 		do
 		{
-			UnityWebRequest www = UnityWebRequest.Get(url);
-			yield return www.Send();
-			if (www.isDone && www.responseCode == 200)
+			UnityWebRequest request = UnityWebRequest.Get(url);
+			yield return request.Send();
+			if (request.isDone && request.responseCode == 200)
 			{
-				files = www.downloadHandler.text.Split('\n');
+				files = request.downloadHandler.text.Split('\n');
 				if (files != null && files.Length > 0)
 				{
 					isFail = false;
@@ -660,14 +660,14 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 			{
 				Debug.LogError("AppUpdateAndDownload>> 下载失败:" + listUrl);
 				isFail = true;
-				www.Dispose();
+				request.Dispose();
 				if (OnFail != null)
 				{
 					OnFail(_currentSonApp);
 				}
 				yield break;
 			}
-			www.Dispose();
+			request.Dispose();
 			yield return new WaitForEndOfFrame();
 		}
 		while (isFail);
@@ -699,9 +699,9 @@ public sealed class AppUpdateAndDownloader : MonoBehaviour
 					bool canUpdate = !File.Exists(localfile);
 					if (!canUpdate)
 					{
-						string md51 = keyValue[1].Trim();
-						string md52 = Util.md5file(localfile);
-						canUpdate = !md51.Equals(md52);
+						string md5 = keyValue[1].Trim();
+						string localMd5 = Util.md5file(localfile);
+						canUpdate = !md5.Equals(localMd5);
 						if (canUpdate)
 						{
 							File.Delete(localfile);
